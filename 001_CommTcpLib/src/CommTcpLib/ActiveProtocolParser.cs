@@ -223,7 +223,7 @@ public class ActiveProtocolParser : IProtocolParser, IDisposable
             dataLength = dataFieldLength;
 
             // 清理缓冲区：移除已解析的包
-            int bytesToRemove = frameLength + 1; // +1 = 包尾第二字节的0D0A
+            int bytesToRemove = frameLength; // 帧总长已包含包尾0D0A
             ShiftBuffer(startIndex + bytesToRemove);
             return true;
         }

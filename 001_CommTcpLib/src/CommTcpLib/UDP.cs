@@ -11,6 +11,10 @@ namespace CommTcpLib
     /// </summary>
     public class UDP
     {
+        /// <summary>
+        /// The address that InitUDP sends to; the broadcast address unless set.
+        /// </summary>
+        public static string TargetIP = "255.255.255.255";
         private UdpClient udpClient = null;
         private IPEndPoint sender = null;
         private string Ip = "";
@@ -32,7 +36,7 @@ namespace CommTcpLib
             udpClient.Client.ReceiveTimeout = 3000;
             // The same endpoint is reused as the ref target in Receive, so after a reply it holds
             // that reply's source address, and later sends go there.
-            sender = new IPEndPoint(IPAddress.Parse("255.255.255.255"), port);
+            sender = new IPEndPoint(IPAddress.Parse(TargetIP), port);
         }
         [SupportedOSPlatform("windows")]
         public static string GetUsedNetworkAdapterIP()

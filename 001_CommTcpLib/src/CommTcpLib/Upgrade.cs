@@ -238,7 +238,7 @@ namespace CommTcpLib
                         {
                             bufOut[3 + num1] = subPackage2[num1];
                         }
-                        iCRC = ComputeCRC(sObject);
+                        iCRC = ComputeCRC(subPackage2);
                         iCrcBytes = BitConverter.GetBytes(iCRC);
                         for (num2 = 0; num2 < iCrcBytes.Length; num2++)
                         {
@@ -270,7 +270,7 @@ namespace CommTcpLib
                         {
                             bufOut[3 + num1] = subPackage2[num1];
                         }
-                        iCRC = ComputeCRC(sObject);
+                        iCRC = ComputeCRC(subPackage2);
                         iCrcBytes = BitConverter.GetBytes(iCRC);
                         for (num2 = 0; num2 < iCrcBytes.Length; num2++)
                         {

@@ -1,0 +1,10 @@
+namespace CommTcpLib
+{
+    /// <summary>
+    /// 日志类型
+    /// </summary>
+    public enum LogType
+    {
+        Information
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace CommTcpLib.Tests
+{
+    public class UpgradeTests
+    {
+        static (Upgrade upgrade, List<int> progress, List<bool> finished) Run(RFIDReader api, string path)
+        {
+            var upgrade = new Upgrade(api) { fName = Path.GetFileName(path), fPathName = path, ThreadFlag = 1 };
+            var progress = new List<int>();
+            var finished = new List<bool>();
+            var thread = new Thread(upgrade.IAPThreadProcess);
+            thread.Start(new Upgrade.RefreshDelegate { refreshProgBarDelegate = progress.Add, refreshIAPModuleDelegate = finished.Add });
+            Assert.True(thread.Join(30000));
+            return (upgrade, progress, finished);
+        }
+
+        [Theory]
+        [InlineData(1, 2500)]
+        [InlineData(0, 2048)]
+        public void FirmwareArrivesByteForByte(int linkMode, int size)
+        {
+            using var standIn = new StandIn(linkMode);
+            var api = standIn.Api;
+            byte[] firmware = new byte[size];
+            new Random(size).NextBytes(firmware);
+            string path = Path.Combine(Directory.CreateTempSubdirectory("firmware").FullName, "reader-v2.bin");
+            File.WriteAllBytes(path, firmware);
+
+            Assert.Equal(1, api.EnterIAPStatus(1));
+            api.ClearReadBuff();
+            var (upgrade, progress, finished) = Run(api, path);
+            for (int i = 0; i < 40 && standIn.Device.Firmware == null; i++)
+                Thread.Sleep(50);
+
+            Assert.True(upgrade.Download_Success_flag);
+            Assert.Equal(new[] { 0, 1, 2 }, progress);
+            Assert.Equal(new[] { true }, finished);
+            Assert.Equal("reader-v2.bin", standIn.Device.FirmwareName);
+            Assert.Equal(firmware, standIn.Device.Firmware);
+            Directory.Delete(Path.GetDirectoryName(path), true);
+        }
+
+        [Fact]
+        public void UpgradeGivesUpWhenTheReaderIsNotInBootMode()
+        {
+            using var standIn = new StandIn(1);
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[100]);
+
+            var (upgrade, _, finished) = Run(standIn.Api, path);
+
+            Assert.False(upgrade.Download_Success_flag);
+            Assert.Equal(new[] { true }, finished);
+            Assert.True(standIn.Logged("Not received CONNECT_FLAG,Download failed."));
+            Assert.Null(standIn.Device.Firmware);
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void SerialCommandsSeeBootModeUntilItIsLeft()
+        {
+            using var standIn = new StandIn(0);
+            var api = standIn.Api;
+
+            api.EnterIAPStatus(1);
+            Thread.Sleep(500);
+            Assert.Equal(-1, api.GetFirmwareVersion(out _));
+            Assert.True(Upgrade.InUpgradeMode);
+            Assert.True(standIn.Logged("Device is in boot mode"));
+
+            api.ClearReadBuff();
+            api.EnterIAPStatus(0);
+            Assert.False(Upgrade.InUpgradeMode);
+            Assert.Equal(0, api.GetFirmwareVersion(out string version));
+            Assert.Equal("V1.0.0", version);
+        }
+    }
+}
