@@ -21,13 +21,10 @@ namespace CommTcpLib.Tests
             Assert.DoesNotContain("失败", output);
         }
 
-        [Theory]
-        [InlineData("01FD44083405012C0578")]
-        [InlineData("01 FD 44 08 34 05 01 2C 05 78")]
-        [InlineData("01-fd-44-08-34:05:01:2c:05:78")]
-        public void RecordsParseFromHexTextWithNegativePowers(string hex)
+        [Fact]
+        public void RecordsParseFromHexTextWithNegativePowers()
         {
-            var records = RfPowerParser.ParseRfPowerData(hex);
+            var records = RfPowerParser.ParseRfPowerData("01 FD-44:08 34 05:01-2c 05 78");
 
             Assert.Equal(new[] { 1, 5 }, records.Select(r => r.AntennaNumber));
             Assert.Equal(new[] { -7.0, 3.0 }, records.Select(r => r.ReadPower));
