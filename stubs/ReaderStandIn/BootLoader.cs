@@ -15,7 +15,8 @@ namespace ReaderStandIn
         const byte SOH = 0x01, STX = 0x02, EOT = 0x04, ACK = 0x06, NAK = 0x15;
 
         readonly Reader reader;
-        readonly Link link;
+        /// <summary>The link whose bytes the boot loader takes.</summary>
+        public readonly Link Link;
         bool started;
         byte next;
         string name;
@@ -25,17 +26,16 @@ namespace ReaderStandIn
         public BootLoader(Reader reader, Link link)
         {
             this.reader = reader;
-            this.link = link;
+            Link = link;
         }
 
         public void Start()
         {
-            link.Loader = this;
-            reader.BootLink = link;
+            reader.Boot = this;
             reader.Log("Boot mode");
             Reader.Run(() =>
             {
-                while (reader.BootLink == link && link.Loader == this && !started && link.Write(new[] { (byte)'C' }))
+                while (reader.Boot == this && !started && Link.Write(new[] { (byte)'C' }))
                     Thread.Sleep(200);
             });
         }
@@ -45,7 +45,7 @@ namespace ReaderStandIn
         {
             if (buffer[0] == EOT)
             {
-                link.Write(new[] { ACK });
+                Link.Write(new[] { ACK });
                 return 1;
             }
             if (buffer[0] != SOH && buffer[0] != STX)
@@ -57,7 +57,7 @@ namespace ReaderStandIn
             bool good = buffer[1] == (byte)~buffer[2] && Crc16(data) == (buffer[size + 3] << 8 | buffer[size + 4]);
             if (!good || (buffer[0] == STX && (!started || buffer[1] != next)))
             {
-                link.Write(new[] { NAK });
+                Link.Write(new[] { NAK });
                 return size + 5;
             }
             if (buffer[0] == STX)
@@ -81,7 +81,7 @@ namespace ReaderStandIn
                 started = false;
                 file.SetLength(0);
             }
-            link.Write(new[] { ACK });
+            Link.Write(new[] { ACK });
             return size + 5;
         }
 

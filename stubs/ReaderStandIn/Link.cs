@@ -14,7 +14,6 @@ namespace ReaderStandIn
         readonly Stream stream;
         readonly object writeLock = new object();
         readonly List<byte> buffer = new List<byte>();
-        internal BootLoader Loader;
 
         public Link(Reader reader, Stream stream)
         {
@@ -43,9 +42,10 @@ namespace ReaderStandIn
         {
             while (buffer.Count > 0)
             {
-                if (reader.BootLink == this && buffer[0] != 0xAA)
+                var boot = reader.Boot;
+                if (boot != null && boot.Link == this && buffer[0] != 0xAA)
                 {
-                    int used = Loader.Take(buffer);
+                    int used = boot.Take(buffer);
                     if (used == 0)
                         return;
                     buffer.RemoveRange(0, used);
@@ -66,10 +66,7 @@ namespace ReaderStandIn
                 }
                 if (buffer.Count < length)
                     return;
-                byte check = 0;
-                for (int i = 2; i < length - 3; i++)
-                    check ^= buffer[i];
-                if (buffer[length - 3] != check || buffer[length - 2] != 0x0D || buffer[length - 1] != 0x0A)
+                if (buffer[length - 3] != Check(buffer.GetRange(2, length - 5)) || buffer[length - 2] != 0x0D || buffer[length - 1] != 0x0A)
                 {
                     buffer.RemoveAt(0);
                     continue;
@@ -89,11 +86,14 @@ namespace ReaderStandIn
             int length = payload.Length + 8;
             var frame = new List<byte> { 0xAA, reader.Address, (byte)(length >> 8), (byte)length, (byte)cmd };
             frame.AddRange(payload);
-            frame.Add(frame.Skip(2).Aggregate((byte)0, (x, b) => (byte)(x ^ b)));
+            frame.Add(Check(frame.Skip(2)));
             frame.Add(0x0D);
             frame.Add(0x0A);
             return Write(frame.ToArray());
         }
+
+        /// <summary>The check byte: XOR of the bytes from the length to the end of the payload.</summary>
+        static byte Check(IEnumerable<byte> bytes) => bytes.Aggregate((byte)0, (x, b) => (byte)(x ^ b));
 
         public bool Write(byte[] bytes)
         {

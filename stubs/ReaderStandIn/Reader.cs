@@ -44,8 +44,8 @@ namespace ReaderStandIn
 
         Settings settings = new Settings();
         CancellationTokenSource inventory;
-        /// <summary>The link that put the reader into boot mode; null in normal mode.</summary>
-        internal Link BootLink;
+        /// <summary>The boot loader while the reader is in boot mode; null in normal mode.</summary>
+        internal BootLoader Boot;
 
         public Reader(params string[] epcs)
         {
@@ -53,8 +53,6 @@ namespace ReaderStandIn
         }
 
         public byte Address => settings.Address;
-
-        public bool InBootMode => BootLink != null;
 
         /// <summary>Listens on 127.0.0.1; port 0 takes a free one. Returns the port.</summary>
         public int ListenTcp(int port)
@@ -87,7 +85,7 @@ namespace ReaderStandIn
         {
             lock (this)
             {
-                if (BootLink != null && cmd != 0x30)
+                if (Boot != null && cmd != 0x30)
                     return null;
                 var s = settings;
                 switch (cmd)
@@ -138,7 +136,7 @@ namespace ReaderStandIn
                         if (p.SequenceEqual(new byte[] { 0x01 }))
                             new BootLoader(this, link).Start();
                         else if (p.SequenceEqual(new byte[] { 0x00 }) || p.SequenceEqual(new byte[] { 0x91, 0xFA, 0x6D, 0x08 }))
-                            BootLink = null;
+                            Boot = null;
                         return null;
                     default: return null;
                 }
