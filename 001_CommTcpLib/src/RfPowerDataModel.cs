@@ -32,9 +32,9 @@ public class RfPowerData
     /// </summary>
     public override string ToString()
     {
-        // Only the antenna label is shown, never the powers, and it is the stored number plus one:
-        // a record whose first byte is 0x01 prints as ANT2.
-        return $"ANT{AntennaNumber + 1}";
+        // The form the demo's expected lines use: a record 01 FD 44 08 34 prints as
+        // 天线1: 读=-7.00dBm, 写=21.00dBm.
+        return $"天线{AntennaNumber}: 读={ReadPower:F2}dBm, 写={WritePower:F2}dBm";
     }
 }
 
@@ -265,8 +265,8 @@ public static class RfPowerParser
 public class Program
 {
     /// <summary>
-    /// PrintResults goes through RfPowerData.ToString, so the console shows only antenna labels,
-    /// not the decoded powers.
+    /// PrintResults goes through RfPowerData.ToString, so the console shows each record's antenna
+    /// and decoded powers.
     /// </summary>
     public static void Main()
     {

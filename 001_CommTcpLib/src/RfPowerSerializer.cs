@@ -83,7 +83,7 @@ public static class RfPowerSerializer
             catch (Exception ex)
             {
                 // 记录一个包的序列化失败
-                Console.WriteLine($"序列化失败（天线{data.AntennaNumber}）：{ex.Message}");
+                Console.WriteLine($"序列化失败（天线{data?.AntennaNumber}）：{ex.Message}");
                 // A bare throw keeps the original stack trace. Bytes already serialized are
                 // discarded, so the caller gets either all records or an exception.
                 throw; // 重新抛出异常使调用者知道

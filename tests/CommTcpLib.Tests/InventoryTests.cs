@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -57,13 +58,21 @@ namespace CommTcpLib.Tests
             Assert.Equal(new[] { Epc1, Epc2, Epc3 }, seen.Distinct().OrderBy(e => Array.IndexOf(new[] { Epc1, Epc2, Epc3 }, e)));
             Assert.Equal(count, seen.Count);
             Assert.Null(api.GetBackEndScanThread());
+
+            // Started again at once: the stopped thread still ends, and only the new one reads.
+            Assert.Equal(0, api.StartMultiFunction(_ => { }));
+            Thread again = api.GetBackEndScanThread();
             Assert.True(scan.Join(2000));
+            Assert.Equal(0, api.StopInventoryNoResp());
+            api.StopMultiFunction();
+            Assert.True(again.Join(2000));
+            api.ClearReadBuff();
             Assert.Equal(0, api.StopInventory());
         }
 
-        static byte[] Frame(byte cmd, params byte[] payload)
+        static byte[] Frame(byte addr, byte cmd, params byte[] payload)
         {
-            var frame = new List<byte> { 0xAA, 0x00, 0x00, (byte)(payload.Length + 8), cmd };
+            var frame = new List<byte> { 0xAA, addr, 0x00, (byte)(payload.Length + 8), cmd };
             frame.AddRange(payload);
             frame.Add(frame.Skip(1).Aggregate((byte)0, (x, b) => (byte)(x ^ b)));
             frame.AddRange(new byte[] { 0x0D, 0x0A });
@@ -80,20 +89,28 @@ namespace CommTcpLib.Tests
             using var server = listener.AcceptSocket();
             listener.Stop();
             var parser = new ActiveProtocolParser(client, 1);
-            byte[] first = Frame(0x83, 0x30, 0x00, 0xAB, 0xCD), second = Frame(0x83, 0x01, 0x02, 0x03);
-            byte[] bad = Frame(0x83, 0x05, 0x06);
+            byte[] first = Frame(0x00, 0x83, 0x30, 0x00, 0xAB, 0xCD), second = Frame(0x05, 0x8D, 0x01);
+            byte[] bad = Frame(0x00, 0x83, 0x05, 0x06);
             bad[^3] ^= 0xFF;
 
             server.Send(first.Concat(second).ToArray());
             Assert.True(parser.ReadPacket(1000, out Packet packet));
             Assert.Equal(first, parser.PacketToArray(packet));
             Assert.True(parser.ReadPacket(1000, out packet));
-            Assert.Equal(new byte[] { 0x01, 0x02, 0x03 }, packet.Data);
+            Assert.Equal(second, parser.PacketToArray(packet));
 
             server.Send(new byte[] { 0x11, 0x0D, 0x0A }.Concat(bad).Concat(second).ToArray());
             Assert.True(parser.ReadPacket(1000, out packet));
             Assert.Equal(second, parser.PacketToArray(packet));
             Assert.False(parser.ReadPacket(200, out _));
+        }
+
+        [Fact]
+        public void ParserClosesAfterItsSerialPortIsClosed()
+        {
+            var parser = new ActiveProtocolParser(new SerialPort(), 0);
+
+            Assert.Null(Record.Exception(parser.Dispose));
         }
 
         [Fact]

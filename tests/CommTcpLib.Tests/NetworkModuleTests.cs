@@ -55,6 +55,21 @@ namespace CommTcpLib.Tests
         }
 
         [Fact]
+        public void SendsGoOutThroughOneSocket()
+        {
+            UDP.TargetIP = "127.0.0.1";
+            using var module = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var udp = new UDP("127.0.0.1", ((IPEndPoint)module.Client.LocalEndPoint).Port);
+            IPEndPoint first = null, second = null;
+
+            udp.Send(Encoding.ASCII.GetBytes(SEC.Search), 4);
+            module.Receive(ref first);
+            udp.Send(Encoding.ASCII.GetBytes(SEC.Search), 4);
+            module.Receive(ref second);
+            Assert.Equal(first, second);
+        }
+
+        [Fact]
         public void UsedAdapterIpBelongsToAnInterfaceThatIsUp()
         {
             var address = IPAddress.Parse(UDP.GetUsedNetworkAdapterIP());

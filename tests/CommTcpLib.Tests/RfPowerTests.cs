@@ -16,7 +16,7 @@ namespace CommTcpLib.Tests
 
             Assert.Contains("输入数据: 01-FD-44-08-34-05-01-2C-05-78", output);
             Assert.Equal(4, output.Split("解析到 2 个数据包").Length - 1);
-            Assert.Contains("解析到 4 个数据包:\n  ANT2\n  ANT6\n  ANT3\n  ANT4", output.Replace("\r", ""));
+            Assert.Contains("解析到 4 个数据包:\n  天线1: 读=-7.00dBm, 写=21.00dBm\n  天线5: 读=3.00dBm, 写=14.00dBm\n  天线2: 读=-1.00dBm, 写=10.00dBm\n  天线3: 读=0.00dBm, 写=1.00dBm", output.Replace("\r", ""));
             Assert.Equal(2, output.Split("验证: 通过").Length - 1);
             Assert.DoesNotContain("失败", output);
         }

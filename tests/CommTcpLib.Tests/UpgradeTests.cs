@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -58,6 +61,34 @@ namespace CommTcpLib.Tests
             Assert.Equal(new[] { true }, finished);
             Assert.True(standIn.Logged("Not received CONNECT_FLAG,Download failed."));
             Assert.Null(standIn.Device.Firmware);
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void UpgradeFailsWhenTheFileHeaderIsNotAcknowledged()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            RFIDReader.com_mode = 1;
+            var api = new RFIDReader(_ => { });
+            Assert.Equal(0, api.TcpConnect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+            using var device = listener.AcceptSocket();
+            listener.Stop();
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[100]);
+
+            // More ready bytes than ClearReadBuff's 500-byte buffer are all drained.
+            device.Send(Enumerable.Repeat(Upgrade.CONNECT_FLAG, 600).ToArray());
+            Thread.Sleep(200);
+            api.ClearReadBuff();
+            Assert.False(api.IsWaitOneByte(Upgrade.CONNECT_FLAG, 100));
+            device.Send(new[] { Upgrade.CONNECT_FLAG });
+            var (upgrade, progress, finished) = Run(api, path);
+
+            Assert.False(upgrade.Download_Success_flag);
+            Assert.Empty(progress);
+            Assert.Equal(new[] { true }, finished);
+            api.CloseTcp();
             File.Delete(path);
         }
 

@@ -176,6 +176,8 @@ public class ActiveProtocolParser : IProtocolParser, IDisposable
                 ShiftBuffer(startIndex + 1);
                 continue;
             }
+            // Read before extraction, which shifts the next frame into this place.
+            byte addr = _buffer[startIndex + 1], cmd = _buffer[startIndex + 4];
             // 提取数据部分
             bool extractionResult = ExtractPacketData(startIndex, frameTotalLength, out dataRange, out dataLength);
             if (extractionResult)
@@ -183,7 +185,8 @@ public class ActiveProtocolParser : IProtocolParser, IDisposable
                 // 成功解析出一个完整的包
                 packet = new Packet
                 {
-                    Cmd = _buffer[startIndex + 4],
+                    Addr = addr,
+                    Cmd = cmd,
                     Data = dataRange,
                     DataLength = dataLength,
                     CRC = calculatedCRC,
@@ -339,7 +342,7 @@ public class ActiveProtocolParser : IProtocolParser, IDisposable
         {
 
             _bufferPos = 0;
-            if (_protocolType == 0)
+            if (_protocolType == 0 && _serialPort.IsOpen)
             {
                 _serialPort.DiscardInBuffer(); // 清空串口读缓冲区
             }

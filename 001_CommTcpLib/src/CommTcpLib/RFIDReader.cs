@@ -427,10 +427,9 @@ namespace CommTcpLib
             {
                 if (port != null && port.IsOpen == true)
                 {
-                    // Only drains while fewer than 500 bytes are pending, matching the scratch
-                    // buffer size. A larger backlog is left in place.
-                    while (port.BytesToRead > 0 && port.BytesToRead < 500)
-                        port.Read(Buffer, 0, port.BytesToRead);
+                    // Drains at most the 500-byte scratch buffer per read, until nothing is pending.
+                    while (port.BytesToRead > 0)
+                        port.Read(Buffer, 0, Math.Min(port.BytesToRead, Buffer.Length));
                 }
             }
             else
@@ -439,9 +438,9 @@ namespace CommTcpLib
                 {
                     while (clientSocket.Available > 0)
                     {
-                        // Reads everything currently available into a 500-byte scratch buffer, and
+                        // Reads what is available, at most the 500-byte scratch buffer, and
                         // repeats until the socket reports nothing pending.
-                        clientSocket.Receive(Buffer, clientSocket.Available, SocketFlags.None);
+                        clientSocket.Receive(Buffer, Math.Min(clientSocket.Available, Buffer.Length), SocketFlags.None);
                     }
                 }
             }
@@ -551,7 +550,7 @@ namespace CommTcpLib
                 COMBuff[1] = addr;
                 // Total frame length is payload plus 8 bytes of framing. Example: a 1-byte payload
                 // gives a 9-byte frame, with length bytes 0x00 0x09.
-                ifrmlen = (byte)(5 + inLen + 1 + 2);
+                ifrmlen = 5 + inLen + 1 + 2;
                 COMBuff[2] = (byte)((ifrmlen >> 8) & 0xff);   //len
                 COMBuff[3] = (byte)((ifrmlen >> 0) & 0xff);   //len
                 COMBuff[4] = cmd;
@@ -654,7 +653,7 @@ namespace CommTcpLib
                 if (inData == null) inLen = 0;
                 COMBuff[0] = 0xaa;
                 COMBuff[1] = addr;
-                ifrmlen = (byte)(5 + inLen + 1 + 2);
+                ifrmlen = 5 + inLen + 1 + 2;
                 COMBuff[2] = (byte)((ifrmlen >> 8) & 0xff);   //len
                 COMBuff[3] = (byte)((ifrmlen >> 0) & 0xff);   //len
                 COMBuff[4] = cmd;
@@ -900,7 +899,7 @@ namespace CommTcpLib
                 _callback = call;
                 buffer[0] = 0xaa;
                 buffer[1] = addr;
-                ifrmlen = (byte)(5 + inLen + 1 + 2);
+                ifrmlen = 5 + inLen + 1 + 2;
                 buffer[2] = (byte)((ifrmlen >> 8) & 0xff);   //len
                 buffer[3] = (byte)((ifrmlen >> 0) & 0xff);   //len
                 buffer[4] = cmd;
@@ -977,7 +976,7 @@ namespace CommTcpLib
                 _callback = call;
                 buffer[0] = 0xaa;
                 buffer[1] = addr;
-                ifrmlen = (byte)(5 + inLen + 1 + 2);
+                ifrmlen = 5 + inLen + 1 + 2;
                 buffer[2] = (byte)((ifrmlen >> 8) & 0xff);   //len
                 buffer[3] = (byte)((ifrmlen >> 0) & 0xff);   //len
                 buffer[4] = cmd;
@@ -1151,6 +1150,7 @@ namespace CommTcpLib
             else
             {
                 call("Send multiInvertory command failed.");
+                return -1;
             }
 
             // At most one scan thread runs. A second start only logs a message, and the new
@@ -1183,8 +1183,9 @@ namespace CommTcpLib
                     // field is nulled on the next line.
                     backend_scan_thread.Interrupt(); // 终止等待中的线程
                 }
-                // The scan loop checks this field on every pass, so nulling it stops the loop
-                // after the current ReadPacket returns, which can take up to 1000 ms.
+                // The scan loop checks this field on every pass, so nulling it (or a later start
+                // replacing it) stops the loop after the current ReadPacket returns, which can
+                // take up to 1000 ms.
                 backend_scan_thread = null;
             }
             if (call != null)
@@ -1306,9 +1307,9 @@ namespace CommTcpLib
 
 
             RFIDReader.MultiScanCardDelegate multicastDelegate = (MultiScanCardDelegate)o;
-            // Runs until StopMultiFunction nulls backend_scan_thread. Any exception raised while a
-            // packet is read or handled is swallowed and the loop continues.
-            while (backend_scan_thread != null && backend_scan_thread.IsAlive)
+            // Runs while backend_scan_thread is this thread, until StopMultiFunction nulls it. Any
+            // exception raised while a packet is read or handled is swallowed and the loop continues.
+            while (backend_scan_thread == Thread.CurrentThread)
             {
                 if (com_mode != 0)
                 {
@@ -1837,7 +1838,8 @@ namespace CommTcpLib
                     UInt16 wordLen = (ushort)((rdata[2] * 256) + rdata[3]);
 
                     // Success needs state 0x01 and a non-zero word count that fits in the received
-                    // bytes. On failure, the second status byte is returned as the error code.
+                    // bytes. On failure, the second status byte is returned as the error code, or
+                    // ERR_FAILURE when it is 0.
                     if (wordLen > 0 && state == 0x01 &&
                         wordLen * 2 <= recvLen)
                     {
@@ -1849,14 +1851,14 @@ namespace CommTcpLib
                     }
                     else  //读标签失败
                     {
-                        return dataType;
+                        return dataType != 0 ? dataType : ERR_FAILURE;
                     }
                 }
                 else  //返回数据字节数长度不足
                 {
-                    // A reply shorter than 4 bytes returns res, which is 0 here. Callers must
-                    // check data for null, not only the return value.
-                    return res;
+                    // A reply shorter than 4 bytes, such as the failure reply [0x00, error], carries
+                    // no data.
+                    return ERR_DATALEN;
                 }
             }
             else  //通信错误

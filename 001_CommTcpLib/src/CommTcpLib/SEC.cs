@@ -150,12 +150,18 @@ namespace CommTcpLib
             Byte[] bytes = new byte[size];
             // alloc memory
             IntPtr structPtr = Marshal.AllocHGlobal(size);
-            // copy the struct object to memory
-            Marshal.StructureToPtr(structObj, structPtr, false);
-            // copy memory data to bytes
-            Marshal.Copy(structPtr, bytes, 0, size);
-            // free memory
-            Marshal.FreeHGlobal(structPtr);
+            try
+            {
+                // copy the struct object to memory
+                Marshal.StructureToPtr(structObj, structPtr, false);
+                // copy memory data to bytes
+                Marshal.Copy(structPtr, bytes, 0, size);
+            }
+            finally
+            {
+                // free memory
+                Marshal.FreeHGlobal(structPtr);
+            }
             // return bytes
             return bytes;
         }

@@ -46,9 +46,9 @@ namespace CommTcpLib
         public void Send(byte[] bytes, int len)
         {
             if (Ip == null) { return; }
-            // A UdpClient that was never connected always reports Connected as false, so the
-            // socket is rebuilt on every call, which also resets sender to broadcast.
-            if (udpClient == null || udpClient.Client == null || !udpClient.Client.Connected)
+            // The socket is rebuilt only after a failed send dropped it; the client is never
+            // connected, so Connected says nothing here.
+            if (udpClient == null || udpClient.Client == null)
             {
                 InitUDP(Ip, Port);
             }

@@ -196,9 +196,15 @@ namespace CommTcpLib
                                 callback.refreshIAPModuleDelegate(true);
                                 callback.refreshProgBarDelegate(0);
                                 api.LogPrint("Not received PACKAGE_ACK,Download failed.");
+                                FileStream_Module.Close();
                                 return;
                             }
                         }
+                    }
+                    else
+                    {
+                        api.LogPrint("Not received PACKAGE_ACK,Download failed.");
+                        break;
                     }
                     if (pack_remain > 0)
                     {
@@ -225,8 +231,12 @@ namespace CommTcpLib
                         //发送升级文件的终止
                         PackageEot[0] = PACKAGE_EOT;
                         api.WriteDatas(PackageEot, 1);
-                        // The ACK result is not checked; the closing block is sent either way.
-                        api.IsWaitOneByte(PACKAGE_ACK, 1000);
+                        // Without an ACK the download fails and no closing block is sent.
+                        if (!api.IsWaitOneByte(PACKAGE_ACK, 1000))
+                        {
+                            api.LogPrint("Not received PACKAGE_ACK,Download failed.");
+                            break;
+                        }
                         //----- 发送升级结束包 -----//
                         byte[] subPackage2 = new byte[PACKAGE_SOSIZE];
 
@@ -259,7 +269,11 @@ namespace CommTcpLib
                         //发送升级文件的终止
                         PackageEot[0] = PACKAGE_EOT;
                         api.WriteDatas(PackageEot, 1);
-                        api.IsWaitOneByte(PACKAGE_ACK, 1000);
+                        if (!api.IsWaitOneByte(PACKAGE_ACK, 1000))
+                        {
+                            api.LogPrint("Not received PACKAGE_ACK,Download failed.");
+                            break;
+                        }
                         //----- 发送升级结束包 -----//
                         byte[] subPackage2 = new byte[PACKAGE_SOSIZE];
 
@@ -296,6 +310,7 @@ namespace CommTcpLib
                     }
                 }
             };
+            FileStream_Module.Close();
             ThreadFlag = 0;
             callback.refreshIAPModuleDelegate(true);
         }
