@@ -65,7 +65,7 @@ namespace CommTcpLib.Tests
         }
 
         [Fact]
-        public void UpgradeFailsWhenTheFileHeaderIsNotAcknowledged()
+        public void UpgradeFailsWhenABlockIsNotAcknowledged()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -87,6 +87,31 @@ namespace CommTcpLib.Tests
 
             Assert.False(upgrade.Download_Success_flag);
             Assert.Empty(progress);
+            Assert.Equal(new[] { true }, finished);
+            Assert.Equal(133, device.Receive(new byte[200]));
+
+            // The header is acknowledged but the last, partial block is refused (NAK); the ACK
+            // that the end of transmission gets must not turn that into a success.
+            var receiver = new Thread(() =>
+            {
+                device.ReceiveTimeout = 1500;
+                device.Send(new[] { Upgrade.CONNECT_FLAG });
+                try
+                {
+                    foreach (var (size, reply) in new[] { (133, Upgrade.PACKAGE_ACK), (1029, (byte)0x15), (1, Upgrade.PACKAGE_ACK) })
+                    {
+                        for (int got = 0; got < size;)
+                            got += device.Receive(new byte[size], got, size - got, SocketFlags.None);
+                        device.Send(new[] { reply });
+                    }
+                }
+                catch (SocketException) { }
+            });
+            receiver.Start();
+            (upgrade, _, finished) = Run(api, path);
+            receiver.Join();
+
+            Assert.False(upgrade.Download_Success_flag);
             Assert.Equal(new[] { true }, finished);
             api.CloseTcp();
             File.Delete(path);

@@ -226,6 +226,11 @@ namespace CommTcpLib
                             bufOut[1027 + num2] = iCrcBytes[iCrcBytes.Length - 1 - num2];
                         }
                         api.WriteDatas(bufOut, 1029);
+                        if (!api.IsWaitOneByte(PACKAGE_ACK, 1000))
+                        {
+                            api.LogPrint("Not received PACKAGE_ACK,Download failed.");
+                            break;
+                        }
 
                         Thread.Sleep(100);
                         //发送升级文件的终止
