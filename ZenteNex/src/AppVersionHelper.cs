@@ -16,10 +16,10 @@ namespace ZenteNex
             // The entry assembly is null when the process starts from unmanaged code, such as some
             // test hosts, so this falls back to the assembly holding this class, and the metadata
             // may then be this library's own.
-            Assembly? executingAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            Assembly? assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
             // Version is null only when the assembly declares none, so screens always receive a
             // non-null string.
-            return executingAssembly.GetName().Version?.ToString() ?? "1.0.0.0";
+            return assembly.GetName().Version?.ToString() ?? "1.0.0.0";
         }
 
         /// <summary>
@@ -27,8 +27,8 @@ namespace ZenteNex
         /// </summary>
         public static string GetInformationalVersion()
         {
-            Assembly? executingAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            var attribute = executingAssembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
+            Assembly? assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            var attribute = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
             // When no informational version attribute exists this returns the plain four-part
             // version.
             return attribute?.InformationalVersion ?? GetVersion();
@@ -39,8 +39,8 @@ namespace ZenteNex
         /// </summary>
         public static string GetProductName()
         {
-            Assembly? executingAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            var attribute = executingAssembly.GetCustomAttribute<AssemblyProductAttribute>();
+            Assembly? assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            var attribute = assembly.GetCustomAttribute<AssemblyProductAttribute>();
             return attribute?.Product ?? "VELREVAN UHF tool";
         }
 
@@ -49,8 +49,8 @@ namespace ZenteNex
         /// </summary>
         public static string GetCompanyName()
         {
-            Assembly? executingAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            var attribute = executingAssembly.GetCustomAttribute<AssemblyCompanyAttribute>();
+            Assembly? assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            var attribute = assembly.GetCustomAttribute<AssemblyCompanyAttribute>();
             return attribute?.Company ?? "您的公司名称";
         }
 
@@ -59,8 +59,8 @@ namespace ZenteNex
         /// </summary>
         public static string GetCopyright()
         {
-            Assembly? executingAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            var attribute = executingAssembly.GetCustomAttribute<AssemblyCopyrightAttribute>();
+            Assembly? assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            var attribute = assembly.GetCustomAttribute<AssemblyCopyrightAttribute>();
             return attribute?.Copyright ?? $"Copyright © {DateTime.Now.Year}";
         }
 
@@ -69,8 +69,8 @@ namespace ZenteNex
         /// </summary>
         public static string GetDescription()
         {
-            Assembly? executingAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            var attribute = executingAssembly.GetCustomAttribute<AssemblyDescriptionAttribute>();
+            Assembly? assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            var attribute = assembly.GetCustomAttribute<AssemblyDescriptionAttribute>();
             return attribute?.Description ?? "VELREVAN UHF测试工具软件";
         }
     }

@@ -23,9 +23,9 @@ public class ActiveProtocolParser : IProtocolParser, IDisposable
     const byte END1 = 0x0D;
     const byte END2 = 0x0A;
     int _protocolType; // 0 = SerialPort, 1 = TCP/IP
-    public ActiveProtocolParser(object port, int protoclType)
+    public ActiveProtocolParser(object port, int protocolType)
     {
-        _protocolType = protoclType;
+        _protocolType = protocolType;
         if (_protocolType == 0)
         {
             _serialPort = (SerialPort)port;

@@ -267,12 +267,12 @@ namespace CommTcpLib
         /// <summary>
         /// 设置串口波特率
         /// </summary>
-        /// <param name="bartIndex">波特率索引</param>
+        /// <param name="baudIndex">波特率索引</param>
         /// <returns>成功返回0，失败返回负数错误码</returns>
-        public int setUARTBaudRate(byte bartIndex)
+        public int setUARTBaudRate(byte baudIndex)
         {
             byte[] inDataBuff = new byte[1];
-            inDataBuff[0] = bartIndex;
+            inDataBuff[0] = baudIndex;
             // Sent to the current device_addr. Once the reader switches baud rate, the host port
             // must be reopened at the matching rate before further commands.
             return Function((byte)device_addr, 0x66, inDataBuff, 1, outdata, ref outlen);
@@ -1132,9 +1132,9 @@ namespace CommTcpLib
         /// <summary>
         /// 启动多标签盘点功能
         /// </summary>
-        /// <param name="multicastDelegate">多标签扫描回调委托</param>
+        /// <param name="multiScanCardDelegate">多标签扫描回调委托</param>
         /// <returns>成功返回0，失败返回-1</returns>
-        public int StartMultiFunction(MultiScanCardDelegate multicastDelegate)
+        public int StartMultiFunction(MultiScanCardDelegate multiScanCardDelegate)
         {
             if (call == null)
             {
@@ -1158,9 +1158,9 @@ namespace CommTcpLib
             if (backend_scan_thread == null)
             {
                 // 启动线程
-                backend_scan_thread = new Thread(new ParameterizedThreadStart(Muti_scan_card_handle));
+                backend_scan_thread = new Thread(new ParameterizedThreadStart(Multi_scan_card_handle));
                 backend_scan_thread.IsBackground = true; // 后台线程，程序退出时自动终止
-                backend_scan_thread.Start(multicastDelegate);
+                backend_scan_thread.Start(multiScanCardDelegate);
                 call("Muti scan started.");
             }
             else
@@ -1200,7 +1200,7 @@ namespace CommTcpLib
         /// <param name="data">盘点数据</param>
         /// <param name="length">数据长度</param>
         /// <returns>解析后的盘点结果</returns>
-        private SingleInventoryResult AnalysisInvertoryData(byte[] data, int length)
+        private SingleInventoryResult AnalysisInventoryData(byte[] data, int length)
         {
             SingleInventoryResult result = new SingleInventoryResult();
             if (data == null) return null;
@@ -1280,7 +1280,7 @@ namespace CommTcpLib
         /// 后台扫描卡片处理线程函数
         /// </summary>
         /// <param name="o">回调委托对象</param>
-        private void Muti_scan_card_handle(object o)
+        private void Multi_scan_card_handle(object o)
         {
             byte[] outData = new byte[1024];
             string printstr = "";
@@ -1306,7 +1306,7 @@ namespace CommTcpLib
             }
 
 
-            RFIDReader.MultiScanCardDelegate multicastDelegate = (MultiScanCardDelegate)o;
+            RFIDReader.MultiScanCardDelegate multiScanCardDelegate = (MultiScanCardDelegate)o;
             // Runs while backend_scan_thread is this thread, until StopMultiFunction nulls it. Any
             // exception raised while a packet is read or handled is swallowed and the loop continues.
             while (backend_scan_thread == Thread.CurrentThread)
@@ -1356,12 +1356,12 @@ namespace CommTcpLib
                             continue;
                         }
 
-                        SingleInventoryResult sir = AnalysisInvertoryData(data, length);
+                        SingleInventoryResult sir = AnalysisInventoryData(data, length);
                         if (sir != null)
                         {
                             // The delegate runs on the scan thread, so handlers that touch UI must
                             // marshal to the UI thread themselves.
-                            multicastDelegate(sir);
+                            multiScanCardDelegate(sir);
                         }
                     }
                 }
@@ -1377,9 +1377,9 @@ namespace CommTcpLib
         /// <summary>
         /// 获取读写器固件版本
         /// </summary>
-        /// <param name="sn">输出的固件版本字符串</param>
+        /// <param name="version">输出的固件版本字符串</param>
         /// <returns>成功返回0，失败返回-1</returns>
-        public int GetFirmwareVersion(out String sn)
+        public int GetFirmwareVersion(out String version)
         {
             int res = Function(
                                 (byte)(device_addr), 0x02, null, 0, outdata, ref outlen
@@ -1390,17 +1390,17 @@ namespace CommTcpLib
                 // give "V1.2.3".
                 if (outlen >= 3)
                 {
-                    sn = "V" + outdata[0].ToString() + "." + outdata[1].ToString() + "." + outdata[2].ToString();
+                    version = "V" + outdata[0].ToString() + "." + outdata[1].ToString() + "." + outdata[2].ToString();
                     return 0;
                 }
             }
 
             else //未获得数据
             {
-                sn = "";
+                version = "";
                 return -1;
             }
-            sn = "";
+            version = "";
             return -1;
         }
 
@@ -1439,7 +1439,7 @@ namespace CommTcpLib
         {
             // The 50-element buffer limits the ID to 50 bytes. A longer reply fails with
             // ERR_DATALEN.
-            uniqueIDHex = new byte[READ_TIMEOUT];
+            uniqueIDHex = new byte[50];
             int res = Function(
                                 (byte)(device_addr), 0x04, null, 0, uniqueIDHex, ref len
                                );
@@ -1722,7 +1722,7 @@ namespace CommTcpLib
             }
 
             // From here the return value may be null, and on success ErrorCode stays 0.
-            return AnalysisInvertoryData(outData, recvLen);
+            return AnalysisInventoryData(outData, recvLen);
         }
 
         /// <summary>
@@ -2137,8 +2137,8 @@ namespace CommTcpLib
             for (int i = 0; i < freq.Length; i++)
             {
                 // MHz is converted to integer kHz by truncation. Example: 915.25 becomes 915250.
-                int byteFrequeny_i = (int)(freq[i] * 1000);
-                byte[] by = Util.longToHexBytes(byteFrequeny_i, 3);
+                int frequency_kHz = (int)(freq[i] * 1000);
+                byte[] by = Util.longToHexBytes(frequency_kHz, 3);
                 index += by.Length;
                 Array.Copy(by, 0, indata, 1 + i * 3, 3);
             }

@@ -197,7 +197,7 @@ namespace CommTcpLib
         /// Runs on a pool thread. It loops until Receive returns null, which happens on the 3 s
         /// receive timeout, so the search ends about 3 s after the last reply.
         /// </summary>
-        private static void colllect_client()
+        private static void collect_client()
         {
             Byte[] rx_bytes = null;
             Boolean res = false;
@@ -244,7 +244,7 @@ namespace CommTcpLib
             CfgbodyList.Clear();
             SearchStatus = SearchStatusStruct.Started;
             // 启动一个线程，收集UDP接收到的报文，并转化报文为CFGBody类型，添加到CfgbodyList中
-            Task.Factory.StartNew(colllect_client);
+            Task.Factory.StartNew(collect_client);
         }
         private static byte[] SetActionConfigBit(String action)
         {

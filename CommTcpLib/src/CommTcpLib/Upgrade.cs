@@ -46,12 +46,12 @@ namespace CommTcpLib
         public bool Download_Success_flag = false;
 
         //----- 功能: CRC校验码计算
-        public short ComputeCRC(byte[] bufDate)
+        public short ComputeCRC(byte[] bufData)
         {
             short crc = 0;
-            for (int i = 0; i < bufDate.Length; i++)
+            for (int i = 0; i < bufData.Length; i++)
             {
-                crc = (short)(crc ^ ((uint)bufDate[i] << 8));
+                crc = (short)(crc ^ ((uint)bufData[i] << 8));
                 for (int j = 8; j != 0; j--)
                 {
                     if ((crc & 0x8000) != 0)
@@ -73,7 +73,7 @@ namespace CommTcpLib
             // Runs as a thread body. Object o must be a RefreshDelegate with both delegates set,
             // or the cast or the calls throw.
             int num1, num2;
-            int test = 0;
+            int connectMisses = 0;
             Download_Success_flag = false;
             byte step = 0;
             byte backStep = 0xFF;
@@ -132,7 +132,7 @@ namespace CommTcpLib
                 // a row end the attempt.
                 if (api.IsWaitOneByte(CONNECT_FLAG, 1000))
                 {
-                    test = 0;
+                    connectMisses = 0;
                     for (num1 = 0; num1 < fNameB.Length; num1++)
                     {
                         sObject[num1] = fNameB[num1];
@@ -307,8 +307,8 @@ namespace CommTcpLib
                 }
                 else
                 {
-                    test++;
-                    if (test > 8)
+                    connectMisses++;
+                    if (connectMisses > 8)
                     {
                         api.LogPrint("Not received CONNECT_FLAG,Download failed.");
                         break;
