@@ -160,9 +160,6 @@ public class ActiveProtocolParser : IProtocolParser, IDisposable
 
             // 计算并验证校验和
             int checkStart = startIndex + 1;
-            // The XOR covers address, length, command and data, but not the header or the checksum
-            // itself. For an 8-byte frame at index 0, bytes 1 to 4 are summed and the checksum
-            // sits at index 5.
             int checkEnd = endPosition - 2;
             // The XOR covers address, length, command and data, but not the header or the checksum
             // itself. For an 8-byte frame at index 0, bytes 1 to 4 are summed and the checksum

@@ -196,7 +196,7 @@ namespace CommTcpLib
                 return 0;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any exception (port in use, bad name, invalid settings) is reduced to -1, and
                 // the message is not passed on.
@@ -239,7 +239,7 @@ namespace CommTcpLib
                 else
                     return 1;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return 1;
             }
@@ -454,7 +454,6 @@ namespace CommTcpLib
         /// <returns>成功返回0，失败返回-1</returns>
         public int WriteDatas(byte[] WriteBuf, int bytelen)
         {
-            byte[] Buffer = new byte[500];
             if (com_mode == 0)
             {
                 if (port != null && port.IsOpen == true)
@@ -573,7 +572,7 @@ namespace CommTcpLib
                     {
 
                         port.Read(recvBuf, 0, port.BytesToRead);
-                        if (recvBuf[0] == 0x43 && recvBuf[1] == 0x43)
+                        if (recvBuf[0] == Upgrade.CONNECT_FLAG && recvBuf[1] == Upgrade.CONNECT_FLAG)
                         {
                             if (_callback != null)
                             {
@@ -674,7 +673,7 @@ namespace CommTcpLib
                     {
 
                         port.Read(recvBuf, 0, port.BytesToRead);
-                        if (recvBuf[0] == 0x43 && recvBuf[1] == 0x43)
+                        if (recvBuf[0] == Upgrade.CONNECT_FLAG && recvBuf[1] == Upgrade.CONNECT_FLAG)
                         {
                             if (_callback != null)
                             {
@@ -753,7 +752,7 @@ namespace CommTcpLib
                                 }
                             }
                         }
-                        catch (TimeoutException ex)
+                        catch (TimeoutException)
                         {
                             // A read timeout throws away everything received so far, so the call
                             // ends with ERR_TIMEOUT.
@@ -769,7 +768,7 @@ namespace CommTcpLib
                 {
                     // A reply that begins with two 0x43 bytes is reported as boot mode and returns
                     // -1, bypassing frame validation.
-                    if (recvBuf[0] == 0x43 && recvBuf[1] == 0x43)
+                    if (recvBuf[0] == Upgrade.CONNECT_FLAG && recvBuf[1] == Upgrade.CONNECT_FLAG)
                     {
                         Upgrade.InUpgradeMode = true;
                         _callback("Device is in boot mode, Please update firmware firstly!\r\n");
@@ -881,7 +880,6 @@ namespace CommTcpLib
         private int TcpFunctionNoResp(byte addr, byte cmd, byte[] inData, int inLen)
         {
             byte[] buffer = new byte[512];
-            byte[] revBuffer = new byte[2048];
             int len = 0;
             int i;
             int ifrmlen;
@@ -958,7 +956,7 @@ namespace CommTcpLib
             byte[] buffer = new byte[512];
             byte[] revBuffer = new byte[2048];
             int len = 0;
-            int revNum = 0, totalRev;
+            int revNum = 0;
             int i;
             int ifrmlen;
             string debugstr = "";
@@ -1228,7 +1226,6 @@ namespace CommTcpLib
 
                 // 解析RSSI (2字节)
                 short rssi = (short)((data[index] << 8) | data[index + 1]);
-                var val = rssi / 10.0;
                 index += 2;
 
                 // 解析天线号 (1字节)
@@ -1770,8 +1767,7 @@ namespace CommTcpLib
         {
             byte[] outdata = new byte[512];
             int recvLen = 0;
-            int res = Function(0, 0x8C, null, 0, outdata, ref recvLen);
-            return res;
+            return Function(0, 0x8C, null, 0, outdata, ref recvLen);
         }
 
         /// <summary>
@@ -1780,8 +1776,7 @@ namespace CommTcpLib
         /// <returns>成功返回0，失败返回负数错误码</returns>
         public int StopInventoryNoResp()
         {
-            int res = FunctionNoResp(0, 0x8C, null, 0);
-            return res;
+            return FunctionNoResp(0, 0x8C, null, 0);
         }
 
         /// <summary>
@@ -1903,7 +1898,6 @@ namespace CommTcpLib
             if (res == 0 && recvLen > 1)
             {
                 byte state = rdata[0];
-                byte dataType = rdata[1];
 
                 // Unlike ReadTagData, any non-zero state counts as success here.
                 if (state == 0x00)   //写数据失败
@@ -1949,7 +1943,6 @@ namespace CommTcpLib
             if (res == 0 && recvLen > 1)
             {
                 byte state = rdata[0];
-                byte dataType = rdata[1];
 
                 if (state == 0x00)   //锁定失败
                 {
@@ -2002,7 +1995,6 @@ namespace CommTcpLib
             if (res == 0 && recvLen > 1)
             {
                 byte state = rdata[0];
-                byte dataType = rdata[1];
 
                 if (state == 0x00)   //失败
                 {
@@ -2099,7 +2091,7 @@ namespace CommTcpLib
                             int ifreq;
                             byte[] tmpBytesArray = new byte[3];
                             Array.Copy(outdata, 1 + (i * 3), tmpBytesArray, 0, 3);  //first byte is frequency number
-                            ifreq = ((int)(tmpBytesArray[0] << 16) | (int)(tmpBytesArray[1] << 8) | (int)(tmpBytesArray[2] << 0));
+                            ifreq = (tmpBytesArray[0] << 16) | (tmpBytesArray[1] << 8) | (tmpBytesArray[2] << 0);
                             // Each point is 3 big-endian bytes in kHz. Example: 920125 gives
                             // 920.125 MHz.
                             freq[i] = ifreq / 1000.0f;

@@ -238,9 +238,7 @@ namespace CommTcpLib
             // starts, so replies are read only after the clear and none reach the old list.
             Log("Start search tcp client.");
             local_udp = udp;
-            // Config.Length is used as the byte count; it works only because both action codes are
-            // four characters.
-            udp.Send(Encoding.ASCII.GetBytes(Search), Config.Length);
+            udp.Send(Encoding.ASCII.GetBytes(Search), Search.Length);
             CfgbodyList.Clear();
             SearchStatus = SearchStatusStruct.Started;
             // 启动一个线程，收集UDP接收到的报文，并转化报文为CFGBody类型，添加到CfgbodyList中

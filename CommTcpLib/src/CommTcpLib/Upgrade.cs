@@ -26,7 +26,7 @@ namespace CommTcpLib
         //--------- 软件升级状态标识 ---------//
         public static bool InUpgradeMode = false;
         //--------- 变量定义 ---------//
-        public const byte CONNECT_FLAG = (byte)67;
+        public const byte CONNECT_FLAG = 67;
         public const byte PACKAGE_NULL = 0x00;
         public const byte PACKAGE_SOH = 0x01;
         public const byte PACKAGE_STX = 0x02;
@@ -78,7 +78,6 @@ namespace CommTcpLib
             byte step = 0;
             byte backStep = 0xFF;
             short iCRC;
-            string ex;
             
             byte[] PackageNull = new byte[3];
             byte[] PackageEot = new byte[2];
@@ -109,8 +108,7 @@ namespace CommTcpLib
             }
             catch (Exception e)
             {
-                ex = e.Message;
-                Logger.Instance.WriteLog("Function:IAPThreadProcess:" + ex, LogType.Information, null);
+                Logger.Instance.WriteLog("Function:IAPThreadProcess:" + e.Message, LogType.Information, null);
                 Stop();
                 return;
             }
